@@ -319,7 +319,7 @@ namespace SOLNOTEC.Devices
 			onConsole?.Invoke("Netatmo Energy room '" + Name + "' setting mode");
 
 			// With no owner the command is dropped without any message.
-			owner?.aiz(this, command);
+			owner?.enqueue(this, command);
 		}
 
 		/// <summary>
@@ -333,7 +333,7 @@ namespace SOLNOTEC.Devices
 
 			// The arguments are a flat list of names and values; the room_id pair makes the
 			// command apply to this room only.
-			var set = new List<string> { "method", this.homeId, "room_id", this.roomId, "mode", mode };
+			var set = new List<string> { "home_id", this.homeId, "room_id", this.roomId, "mode", mode };
 			if (temp.HasValue)
             {
 				// The temperature is formatted invariantly to one decimal, so 21 goes out as
@@ -341,9 +341,9 @@ namespace SOLNOTEC.Devices
 				set.AddRange(new string[] { "temp", temp.Value.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) });
             }
 
-			// When there is no owner or the call to aiz returns false, no hold starts and the
+			// When there is no owner or send returns false, no hold starts and the
 			// local state doesn't change.
-			if (this.owner == null || !this.owner.aiz("Devices setmode", set.ToArray()))
+			if (this.owner == null || !this.owner.send("api/setroomthermpoint", set.ToArray()))
             {
 				return;
             }
@@ -367,7 +367,7 @@ namespace SOLNOTEC.Devices
 			onConsole?.Invoke("Netatmo Energy room '" + Name + "' setting mode to " + mode);
 
 			// No room_id is sent, so this mode goes to the whole home.
-			if (this.owner == null || !this.owner.aiz("Control Keys Set setpoint", new string[] { "method", this.homeId, "mode", mode }))
+			if (this.owner == null || !this.owner.send("api/setthermmode", new string[] { "home_id", this.homeId, "mode", mode }))
             {
 				return;
             }

@@ -127,7 +127,7 @@ namespace SOLNOTEC.License
             CrestronConsole.PrintLine($"{module} v{driverVersion} debug {(value ? "on" : "off")}");
 
             isOn_set(value);
-            if (value) { begin(); }
+            if (value) { begin(); } else { Logger.Stop(); }
          }
          onChanged?.Invoke(value);
       }

@@ -321,7 +321,7 @@ namespace SOLNOTEC.SDK.Host
             _wrapperExtension.updateUI();
         }
 
-        protected void establishConfiguration(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
+        protected override void establishConfiguration(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
         {
             onConsole?.Invoke(cs(1124));
 

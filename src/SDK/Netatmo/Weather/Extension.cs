@@ -501,7 +501,7 @@ namespace SOLNOTEC.SDK.Netatmo.Weather
 
                 foreach (var ds in d.sensors)
                 {
-                    var dw = w.sensors.FirstOrDefault(ws => ws.type == ds.type);
+                    var dw = w.sensors.FirstOrDefault(ws => ws.id == ds.id);
 
                     if (dw == null)
                         continue;
