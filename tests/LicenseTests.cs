@@ -172,10 +172,10 @@ namespace SOLNOTEC.Tests
                 off.Log("not shown");
 
                 File.WriteAllText(flag, "");
-                try { Assert.True(waitFor(() => off.isOn, 5)); }
+                try { Assert.True(waitFor(() => changes.Count == 1, 5)); }
                 finally { File.Delete(flag); }
                 off.Log("shown while on");
-                Assert.True(waitFor(() => !off.isOn, 5));
+                Assert.True(waitFor(() => changes.Count == 2, 5));
                 off.Log("not shown after");
 
                 using var host = new SOLNOTECDebugSwitch(library, "weather", false);
