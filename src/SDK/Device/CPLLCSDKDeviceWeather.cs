@@ -109,8 +109,6 @@ namespace SOLNOTEC.SDK.Device
         public void updateUIInitialize()
         {
             onConsole?.Invoke("updateUIInitialize");
-
-            RetrieveAttributes();
             updateUI();
         }
 
@@ -125,6 +123,8 @@ namespace SOLNOTEC.SDK.Device
             }
 
             Dictionary<string, string> shown;
+
+            RetrieveAttributes();
 
             lock (_device)
             {
