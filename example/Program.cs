@@ -22,6 +22,9 @@ static class Program
         if (args.FirstOrDefault() == "client")
             return Client.run(args);
 
+        if (args.FirstOrDefault() == "list")
+            return List.run(args);
+
         if (args.Length < 5)
         {
             Console.Error.WriteLine("usage: example <netatmo url> <client id> <client secret> <refresh token|-> <station|-> [--key <licence key>] [--wait <seconds>] [--debug]");
