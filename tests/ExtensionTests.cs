@@ -64,8 +64,8 @@ namespace SOLNOTEC.Tests
 
         static void clearSaved()
         {
-            foreach (var name in new[] { "SOLNOTEC.SDK.Netatmo.Weather.json", "SOLNOTEC.Tests.json" })
-                File.Delete(Path.Combine(CPLLCSDKConfiguration.cSaved, name));
+            if (Directory.Exists(CPLLCSDKConfiguration.cSaved))
+                Directory.Delete(CPLLCSDKConfiguration.cSaved, true);
         }
 
         static Dictionary<string, DriverEntityValue?> values(string id, string secret, string token, string station = "")
