@@ -41,7 +41,6 @@ namespace SOLNOTEC.Tests
         public void done() => linkDone();
         public string linked => linkedKey;
         public void apply(Action steps, Action update) => useApply(steps, update);
-        public void errors() { invalidIPAddress(); invalidUsernamePassword(); invalidToken(); invalidURL(); }
         public Dictionary<string, string> error(string key) { eDict.Clear(); if (key == "ip") invalidIPAddress(); if (key == "user") invalidUsernamePassword(); if (key == "token") invalidToken(); if (key == "url") invalidURL(); return new Dictionary<string, string>(eDict); }
     }
 

@@ -73,10 +73,11 @@ namespace SOLNOTEC.Support
         {
             onConsole?.Invoke("getString " + address);
 
-            string text = send(() => new HttpRequestMessage(HttpMethod.Get, address));
+            Func<HttpRequestMessage> request = () => new HttpRequestMessage(HttpMethod.Get, address);
+            string text = send(request);
 
             for (int i = 1; i < tries && !Answered; i++)
-                text = send(() => new HttpRequestMessage(HttpMethod.Get, address));
+                text = send(request);
 
             return text;
         }
