@@ -1,5 +1,7 @@
+using Newtonsoft.Json.Linq;
 using SOLNOTEC.Devices;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -41,6 +43,15 @@ namespace SOLNOTEC.Tests
                 garden.sensors.Where(s => s.isPresent).Select(s => $"{s.id}:{s.temperature}:{s.humidity}"));
             Assert.True(garden.isAvailable && cloud.client.isOnline && cloud.client.isLinked);
 
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var json = JObject.Parse(garden.ToString());
+                Assert.Equal((8.3, true, true), ((double)json["temperature"], (bool)json["isRaining"], (bool)json["sensors"][0]["present"]));
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
+
             cloud.account["stations"][1]["dashboard_data"]["Temperature"] = 16.5;
             cloud.poll("api/getstationsdata");
             Assert.Equal(new[] { cCabin }, cloud.updated);
@@ -57,9 +68,11 @@ namespace SOLNOTEC.Tests
         {
             using var cloud = new Cloud();
             cloud.client.readHomeCoaches = true;
+            cloud.account["homecoaches"][0]["id"] = "70:ee:50:00:00:10";
             Assert.True(cloud.client.Link());
 
             var coach = cloud.device<NetatmoHomeCoach>("70:ee:50:00:00:10");
+            Assert.Equal("Bedroom", coach.Name);
             Assert.Equal((20.1, 52L, 1012.8, 640L), (coach.temperature, coach.humidity, coach.pressure, coach.airQuality.carbonDioxide));
             Assert.Equal(0, cloud.hits("api/getstationsdata"));
         }
@@ -69,6 +82,7 @@ namespace SOLNOTEC.Tests
         {
             using var cloud = new Cloud();
             cloud.client.readEnergy = true;
+            cloud.account["homestatus"]["home1"]["rooms"][1]["humidity"] = 48;
             Assert.True(cloud.client.Link());
 
             Assert.Equal(new[] { "home1:r1", "home1:r2" }, cloud.client.devices.Select(d => d.ID));
@@ -76,6 +90,7 @@ namespace SOLNOTEC.Tests
             var hall = cloud.device<NetatmoRoom>("home1:r2");
             Assert.Equal(("Living", "Radiator Valve", 20.0, 19.5, NetatmoRoom.cSchedule, "Heat"), (valve.Name, valve.Model, valve.auto.value, valve.currentTemp, valve.currentSmart, valve.acMode));
             Assert.Equal(("Hall", "Energy", NetatmoRoom.cManual, "House"), (hall.Name, hall.Model, hall.currentSmart, hall.Home));
+            Assert.Equal((48.0, true, false), (hall.humidity, hall.hasHumidity, valve.hasHumidity));
         }
 
         [Fact]
@@ -175,7 +190,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void RefusedAccessTokenIsRefreshedAndTriedAgain()
+        public void RefusedAccessTokenIsRefreshedAndAnUnansweredRefreshFailsOnePollOnce()
         {
             using var cloud = new Cloud();
             cloud.account["expires_in"] = 1;
@@ -189,6 +204,14 @@ namespace SOLNOTEC.Tests
             Assert.Equal(3, cloud.hits("api/getstationsdata"));
             Assert.Equal(1000.0, cloud.device<NetatmoStation>(cGarden).pressure);
             Assert.Empty(cloud.errors);
+
+            Thread.Sleep(1100);
+            cloud.client.apiUrl = $"http://127.0.0.1:{NetatmoCloud.NetatmoCloud.freePort()}/";
+            cloud.poll("api/getstationsdata");
+            Assert.True(cloud.device<NetatmoStation>(cGarden).isAvailable);
+            Assert.False(cloud.client.isOnline);
+            cloud.client.Refresh();
+            Assert.True(waitFor(() => !cloud.device<NetatmoStation>(cGarden).isAvailable));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace SOLNOTEC.BaseClass
 {
@@ -19,7 +20,7 @@ namespace SOLNOTEC.BaseClass
         public long humidity;
 
         public override string ToString()
-            => string.Format(@"{{ ""id"":""{0}"", ""name"":""{1}"", ""present"":{2}, ""temperature"":{3}, ""humidity"":{4} }}", id, name, isPresent, temperature, humidity);
+            => string.Format(CultureInfo.InvariantCulture, @"{{ ""id"":""{0}"", ""name"":""{1}"", ""present"":{2}, ""temperature"":{3}, ""humidity"":{4} }}", id, name, isPresent ? "true" : "false", temperature, humidity);
     }
 
     public class SOLNOTECWeatherDevice : SOLNOTECBaseDevice

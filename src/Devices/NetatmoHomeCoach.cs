@@ -79,12 +79,12 @@ namespace SOLNOTEC.Devices
 			onConsole?.Invoke("\nApplying Weather Station '" + Name + "' settings");
 
 			// Identity.
-			string station = NetatmoJson.text(device["id"]);
-			// The API id is preferred as the display name and the reported name is only a
+			string station = NetatmoJson.text(device["name"]);
+			// The reported name is preferred as the display name and the API id is only a
 			// fallback; when both are missing or null the current Name is kept.
 			if (station == string.Empty)
             {
-				station = NetatmoJson.text(device["name"]);
+				station = NetatmoJson.text(device["id"]);
             }
 			if (station != string.Empty)
             {

@@ -249,7 +249,7 @@ namespace SOLNOTEC.Devices
 					currentTemp = measured.Value;
 				}
 
-				var humidity = NetatmoJson.number(state["measured_temperature"]);
+				var humidity = NetatmoJson.number(state["humidity"]);
 				if (humidity.HasValue)
 				{
 					hasHumidity = true;

@@ -1,6 +1,7 @@
 using SOLNOTEC.BaseClass;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Globalization;
 using System.Linq;
 
 namespace SOLNOTEC.Devices
@@ -64,8 +65,8 @@ namespace SOLNOTEC.Devices
       public override string ToString()
       {
          var buffer = string.Join(",", sensors.Select(a => a.ToString()));
-         return string.Format(@"{{ ""id"":""{0}"", ""name"":""{1}"", ""temperature"":{2}, ""humidity"":{3}, ""pressure"":{4}, ""windSpeed"":{5}, ""windGust"":{6}, ""windDir"":{7}, ""rainRate"":{8}, ""rainToday"":{9}, ""isRaining"":{10}, ""online"":{11}, ""updated"":{12}, ""sensors"":[{13}] }}",
-            ID, Name, temperature, humidity, pressure, windSpeed, windGust, windDirection, rainRate, rainToday, isRaining, isAvailable, updated.Ticks, buffer);
+         return string.Format(CultureInfo.InvariantCulture, @"{{ ""id"":""{0}"", ""name"":""{1}"", ""temperature"":{2}, ""humidity"":{3}, ""pressure"":{4}, ""windSpeed"":{5}, ""windGust"":{6}, ""windDir"":{7}, ""rainRate"":{8}, ""rainToday"":{9}, ""isRaining"":{10}, ""online"":{11}, ""updated"":{12}, ""sensors"":[{13}] }}",
+            ID, Name, temperature, humidity, pressure, windSpeed, windGust, windDirection, rainRate, rainToday, isRaining ? "true" : "false", isAvailable ? "true" : "false", updated.Ticks, buffer);
       }
 
       public void apply(JObject json, string unused)

@@ -283,8 +283,8 @@ namespace SOLNOTEC.Devices
                 {
                     onConsole?.Invoke(string.Format("refresh: {0} {1}", login.Status, body));
                     // Rejected app credentials return null, not false, so fresh treats them as an
-                    // unconfirmed sign-in through stale and does not drop the refresh token
-                    // through dead.
+                    // unconfirmed sign-in that the poll counts through stale, and does not drop
+                    // the refresh token through dead.
                     if (body.Contains("invalid_client") || login.Status == 401)
                     {
                         if (!loginRejected) onError?.Invoke(string.Format("Netatmo rejected the app credentials ({0}).", login.Status));
@@ -330,7 +330,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Returns true when a usable access token is present, refreshing it first if it has
         /// expired or was cleared; a revoked refresh token goes to dead, and an unconfirmed refresh
-        /// goes to stale.
+        /// is only logged: readAll counts the poll that nothing answered through stale, once.
         /// </summary>
         bool fresh()
         {
@@ -346,7 +346,7 @@ namespace SOLNOTEC.Devices
             }
             else if (ok == null)
             {
-                stale("Netatmo sign-in could not be confirmed (" + (login != null && login.Answered ? login.Status.ToString() : "no answer") + ").");
+                onConsole?.Invoke("Netatmo sign-in could not be confirmed (" + (login != null && login.Answered ? login.Status.ToString() : "no answer") + ").");
             }
             return ok == true;
         }
@@ -700,10 +700,11 @@ namespace SOLNOTEC.Devices
                 device.asBase.isAvailable = false;
                 onUpdate?.Invoke(device.asBase);
             }
-            // SignOut ran during this read, so devices merged after it are marked unavailable
-            // again.
+            // SignOut ran during this read, so the integration goes offline again and devices
+            // merged after it are marked unavailable again.
             if (started != session)
             {
+                isOnline = false;
                 invalid(false);
             }
             return true;
@@ -799,7 +800,9 @@ namespace SOLNOTEC.Devices
         bool? readRooms(HashSet<string> seen)
         {
             onConsole?.Invoke("readRooms");
-            if (homes == null || DateTime.UtcNow - homesRead > TimeSpan.FromSeconds(cHomesEvery))
+            // Read once: a SignOut may clear the cache while this read runs.
+            JArray known = homes;
+            if (known == null || DateTime.UtcNow - homesRead > TimeSpan.FromSeconds(cHomesEvery))
             {
                 NetatmoCall outcome;
                 string message;
@@ -814,12 +817,13 @@ namespace SOLNOTEC.Devices
                 }
                 // A missing homes array becomes empty, so homes is never null after a successful
                 // fetch and is not fetched again for an hour.
-                homes = NetatmoJson.obj(answer["body"])?["homes"] as JArray ?? new JArray();
+                known = NetatmoJson.obj(answer["body"])?["homes"] as JArray ?? new JArray();
+                homes = known;
                 homesRead = DateTime.UtcNow;
             }
             bool complete = true;
             bool listed = true;
-            foreach (JObject home in homes.OfType<JObject>())
+            foreach (JObject home in known.OfType<JObject>())
             {
                 string homeId = NetatmoJson.text(home["id"]);
                 List<JObject> heating = NetatmoRoom.heatingRooms(home);
