@@ -392,6 +392,10 @@ namespace SOLNOTEC.SDK.Netatmo.Weather
                 }
 
                 n.Link();
+
+                // Dispose may have run since the check above: tear down what Link set up after it.
+                if (_halted)
+                    n.Dispose();
             }
             catch (Exception caught)
             {
