@@ -29,7 +29,7 @@ namespace SOLNOTEC.SDK.Netatmo.Weather
         private string _apiUrl = cs(694);
         private string _station = string.Empty;
         private string _stationID = string.Empty;
-        private string _savePassword = string.Empty;
+        private string _loginCredentials = string.Empty;
         private string _checkedLogin = string.Empty;
 
         public Extension(DriverControllerCreationArgs args, DriverImplementationResources resources)
@@ -206,10 +206,10 @@ namespace SOLNOTEC.SDK.Netatmo.Weather
 
             // Trim the input fields
 
-            var username   = (Config.getString(cs(173)) ?? string.Empty).Trim();
-            var password   = (Config.getString(cs(183)) ?? string.Empty).Trim();
-            var clientSecret  = (Config.getString(cs(533)) ?? string.Empty).Trim();
-            var station = (Config.getString(cs(171)) ?? string.Empty).Trim();
+            var clientId     = (Config.getString(cs(173)) ?? string.Empty).Trim();
+            var clientSecret = (Config.getString(cs(183)) ?? string.Empty).Trim();
+            var refreshToken = (Config.getString(cs(533)) ?? string.Empty).Trim();
+            var station      = (Config.getString(cs(171)) ?? string.Empty).Trim();
 
             // Validate and store "station"
 
@@ -219,21 +219,21 @@ namespace SOLNOTEC.SDK.Netatmo.Weather
             if (isSave)
                 applyLastStation(station);
 
-            // Validate username/password
+            // Validate client id/secret
 
-            if (username == string.Empty || password == string.Empty)
+            if (clientId == string.Empty || clientSecret == string.Empty)
             {
                 if (isSave)
-                    eDict[username == string.Empty ? cs(173) : cs(183)] = cs(794);
+                    eDict[clientId == string.Empty ? cs(173) : cs(183)] = cs(794);
 
                 return;
             }
 
-            var userpass = username + cs(728) + password;
+            var credentials = clientId + cs(728) + clientSecret;
 
             // Verify login
 
-            if (userpass != _checkedLogin)
+            if (credentials != _checkedLogin)
             {
                 var auth = new SOLNOTECNetatmo();
 
@@ -243,7 +243,7 @@ namespace SOLNOTEC.SDK.Netatmo.Weather
 
                 try
                 {
-                    bool? valid = auth.checkLogin(username, password);
+                    bool? valid = auth.checkLogin(clientId, clientSecret);
 
                     if (valid == false)
                     {
@@ -253,18 +253,18 @@ namespace SOLNOTEC.SDK.Netatmo.Weather
                     }
 
                     if (valid == true)
-                        _checkedLogin = userpass;
+                        _checkedLogin = credentials;
                 }
                 finally { auth.Dispose(); }
             }
 
             // Apply initial token if a new one was provided
 
-            var saveToken = username + cs(728) + clientSecret;
+            var saveToken = clientId + cs(728) + refreshToken;
 
-            bool newUser = clientSecret != string.Empty && saveToken != getSaveString(cs(1103));
+            bool newUser = refreshToken != string.Empty && saveToken != getSaveString(cs(1103));
 
-            if (!newUser && getSavedJson() == string.Empty)
+            if (!newUser && getSavedToken() == string.Empty)
             {
                 if (isSave)
                     eDict[cs(533)] = cs(906);
@@ -272,12 +272,12 @@ namespace SOLNOTEC.SDK.Netatmo.Weather
                 return;
             }
 
-            if (!newUser && userpass == _savePassword && _netatmo != null)
+            if (!newUser && credentials == _loginCredentials && _netatmo != null)
                 return;
 
-            _savePassword = userpass;
+            _loginCredentials = credentials;
 
-            ThreadPool.QueueUserWorkItem(state => applyLogin(username, password, newUser ? clientSecret : null, saveToken));
+            ThreadPool.QueueUserWorkItem(state => applyLogin(clientId, clientSecret, newUser ? refreshToken : null, saveToken));
         }
 
         private void applyStation(string station)
@@ -350,7 +350,7 @@ namespace SOLNOTEC.SDK.Netatmo.Weather
                         n.apiUrl         = _apiUrl;
                         n.readStations = true;
 
-                        n.pollingSeconds = 300;
+                        n.pollingSeconds = SOLNOTECNetatmo.cDefault;
 
                         // Callbacks
 
@@ -388,7 +388,7 @@ namespace SOLNOTEC.SDK.Netatmo.Weather
                         n.refreshToken = refreshToken;
                     }
                     else if (n.refreshToken == string.Empty)
-                        n.refreshToken = getSavedJson();
+                        n.refreshToken = getSavedToken();
                 }
 
                 n.Link();
@@ -410,7 +410,7 @@ namespace SOLNOTEC.SDK.Netatmo.Weather
             n.refreshToken = string.Empty;
             onRefreshToken(string.Empty);
 
-            _savePassword = string.Empty;
+            _loginCredentials = string.Empty;
         }
 
         private void onRefreshToken(string refreshToken)
@@ -419,28 +419,28 @@ namespace SOLNOTEC.SDK.Netatmo.Weather
             Config.storeSavedLater(cs(427), refreshToken, ConfigurationController);
         }
 
-        private string getSavedJson()
+        private string getSavedToken()
         {
             onConsole?.Invoke(cs(896));
             return Config.getSavedNewest(cs(427));
         }
 
-        private string getSaveString(string json)
+        private string getSaveString(string key)
         {
-            onConsole?.Invoke(cs(831) + json);
+            onConsole?.Invoke(cs(831) + key);
 
-            return Config.getSaved<string>(json, string.Empty)
+            return Config.getSaved<string>(key, string.Empty)
                 ?? string.Empty;
         }
 
-        private void applySaveString(string json, string value)
+        private void applySaveString(string key, string value)
         {
-            onConsole?.Invoke(cs(847) + json);
+            onConsole?.Invoke(cs(847) + key);
 
             try
-            { Config.storeSaved(json, value ?? string.Empty, ConfigurationController); }
+            { Config.storeSaved(key, value ?? string.Empty, ConfigurationController); }
             catch (Exception caught)
-            { onException(cs(847) + json, caught); }
+            { onException(cs(847) + key, caught); }
         }
 
         #endregion
@@ -462,13 +462,11 @@ namespace SOLNOTEC.SDK.Netatmo.Weather
             {
                 if (_stationID == string.Empty)
                 {
-                    var t = _station;
-
-                    if (t != string.Empty)
-                        if (!t.Equals(d.Name, StringComparison.OrdinalIgnoreCase))
-                            if (!t.Equals(d.ID,   StringComparison.OrdinalIgnoreCase))
+                    if (_station != string.Empty)
+                        if (!_station.Equals(d.Name, StringComparison.OrdinalIgnoreCase))
+                            if (!_station.Equals(d.ID,   StringComparison.OrdinalIgnoreCase))
                             {
-                                onConsole?.Invoke(cs(111) + d.Name + cs(160) + d.ID + cs(61) + t);
+                                onConsole?.Invoke(cs(111) + d.Name + cs(160) + d.ID + cs(61) + _station);
                                 return;
                             }
 
