@@ -9,7 +9,7 @@ using Newtonsoft.Json.Linq;
 namespace SOLNOTEC.Devices
 {
     /// <summary>
-    /// A Netatmo Weather Station device. Represents one Home Coach installed in a home.
+    /// A Netatmo Home Coach device. Represents one Home Coach installed in a home.
     /// </summary>
     public class NetatmoHomeCoach : SOLNOTECSensorDevice, INetatmoDevice
     {
@@ -20,7 +20,7 @@ namespace SOLNOTEC.Devices
 		private SOLNOTECNetatmo driver;
 
 		/// <summary>
-		/// Create an empty Netatmo Weather Station object specifying its identity.
+		/// Create an empty Netatmo Home Coach object specifying its identity.
 		/// </summary>
 		/// <param name="id">The unique id of the device.</param>
 		public NetatmoHomeCoach(string id)
@@ -70,25 +70,25 @@ namespace SOLNOTEC.Devices
         }
 
 		/// <summary>
-		/// Apply the readings from a Netatmo Weather Station to the device.
+		/// Apply the readings from a Netatmo Home Coach to the device.
 		/// </summary>
-		/// <param name="device">The Weather Station object from the API.</param>
+		/// <param name="device">The Home Coach object from the API.</param>
 		/// <param name="unused">Not used.</param>
 		public void apply(JObject device, string unused)
 		{
 			onConsole?.Invoke("\nApplying Weather Station '" + Name + "' settings");
 
 			// Identity.
-			string station = NetatmoJson.text(device["name"]);
+			string name = NetatmoJson.text(device["name"]);
 			// The reported name is preferred as the display name and the API id is only a
 			// fallback; when both are missing or null the current Name is kept.
-			if (station == string.Empty)
+			if (name == string.Empty)
             {
-				station = NetatmoJson.text(device["id"]);
+				name = NetatmoJson.text(device["id"]);
             }
-			if (station != string.Empty)
+			if (name != string.Empty)
             {
-				Name = station;
+				Name = name;
             }
 
 			string firmware = NetatmoJson.text(device["firmware"]);

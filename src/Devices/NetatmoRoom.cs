@@ -27,13 +27,10 @@ namespace SOLNOTEC.Devices
 		public const string cFrost		= "Frost Guard";
 
 		/// <summary>
-		/// The setpoint range.
+		/// The setpoint range. cMin is also the off level for valves that can't be switched off,
+		/// both in switchOff and in the off test in applyState.
 		/// </summary>
 		public const double cMin = 7.0;
-		/// <summary>
-		/// 7.0 is also the off level for valves that can't be switched off, both in switchOff and
-		/// in the off test in applyState.
-		/// </summary>
 		public const double cMax = 30.0;
 
 		private SOLNOTECNetatmo	driver;
@@ -492,8 +489,8 @@ namespace SOLNOTEC.Devices
             }
 			else
             {
-				// 7.0 equals cMin, so applyState treats this held setpoint as off.
-				this.sendSetpoint("Manual", 7.0);
+				// applyState treats this setpoint held at cMin as off.
+				this.sendSetpoint("Manual", NetatmoRoom.cMin);
             }
         }
 

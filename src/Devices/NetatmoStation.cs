@@ -42,7 +42,7 @@ namespace SOLNOTEC.Devices
             name = cIndoor,
             kind = SOLNOTECWeatherSensorKind.temperature
          });
-         for (var i = 1; i <= 3; i++)
+         for (var i = 1; i <= cIndoorModules; i++)
          {
             sensors.Add(new SOLNOTECWeatherSensor()
             {
@@ -57,7 +57,7 @@ namespace SOLNOTEC.Devices
       public SOLNOTECNetatmo owner { get { return _owner; } set { _owner = value; } }
       public string Home { get { return home; } }
 
-      private void home_set(string value)
+      private void setHome(string value)
       {
          home = value;
       }
@@ -77,15 +77,15 @@ namespace SOLNOTEC.Devices
          if (name == string.Empty) { name = NetatmoJson.text(json[cIndoor]); }
          if (name != string.Empty) { Name = name; }
 
-         home_set(NetatmoJson.text(json[cIndoor]));
+         setHome(NetatmoJson.text(json[cIndoor]));
 
          var version = NetatmoJson.text(json["firmware"]);
          if (version != string.Empty) { FirmwareVersion = version; }
 
          isAvailable = NetatmoJson.flag(json["reachable"]) != false;
 
-         var module = NetatmoJson.obj(json["place"]);
-         var elevation = NetatmoJson.number(module?["altitude"]);
+         var place = NetatmoJson.obj(json["place"]);
+         var elevation = NetatmoJson.number(place?["altitude"]);
          if (elevation != null)
          {
             hasElevation = true;
@@ -108,33 +108,32 @@ namespace SOLNOTEC.Devices
          }
 
          var count = 0;
-         var modules = json["modules"] as JArray;
-         var modulesArray = modules?.OfType<JObject>() ?? Enumerable.Empty<JObject>();
-         foreach (JObject package in modulesArray)
+         var modules = (json["modules"] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>();
+         foreach (JObject module in modules)
          {
-            module = NetatmoJson.obj(package["dashboard_data"]);
-            var available = NetatmoJson.flag(package["reachable"]) != false;
-            var at = NetatmoJson.time(module?["time_utc"]);
+            var values = NetatmoJson.obj(module["dashboard_data"]);
+            var available = NetatmoJson.flag(module["reachable"]) != false;
+            var at = NetatmoJson.time(values?["time_utc"]);
             if (at > time) { time = at; }
 
-            var type = NetatmoJson.text(package["type"]);
+            var type = NetatmoJson.text(module["type"]);
             switch (type)
             {
                case NetatmoDevice.cOutdoor:
-                  applyModuleOutdoor(module);
+                  applyModuleOutdoor(values);
                   break;
 
                case NetatmoDevice.cWind:
-                  applyModuleWind(module);
+                  applyModuleWind(values);
                   break;
 
                case NetatmoDevice.cRain:
-                  applyModuleRain(module);
+                  applyModuleRain(values);
                   break;
 
                case NetatmoDevice.cIndoor:
                   if (++count > cIndoorModules) break;
-                  applyModuleIndoor(sensors.First(x => x.id == string.Format("{0}.{1}", cIndoor, count)), module, available);
+                  applyModuleIndoor(sensors.First(x => x.id == string.Format("{0}.{1}", cIndoor, count)), values, available);
                   break;
             }
          }

@@ -87,7 +87,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Guards list, scopeWarned and readTypes.
         /// </summary>
-        readonly object disp = new object();
+        readonly object listLock = new object();
         /// <summary>
         /// Keeps Link calls from running at the same time.
         /// </summary>
@@ -166,14 +166,14 @@ namespace SOLNOTEC.Devices
             set { withEnergy = value; }
         }
         /// <summary>
-        /// Returns a copy taken under the disp lock, so callers can enumerate it while a read adds
+        /// Returns a copy taken under listLock, so callers can enumerate it while a read adds
         /// devices to the shared list.
         /// </summary>
         public List<INetatmoDevice> devices
         {
             get
             {
-                lock (disp)
+                lock (listLock)
                 {
                     return list.ToList();
                 }
@@ -188,7 +188,7 @@ namespace SOLNOTEC.Devices
         public void setConsole(Action<string> console)
         {
             onConsole = console;
-            lock (disp)
+            lock (listLock)
             {
                 foreach (INetatmoDevice device in list)
                 {
@@ -236,7 +236,7 @@ namespace SOLNOTEC.Devices
                     }
                     // Any other answer is false only on a bare 401; everything else stays
                     // undetermined.
-                    return check.Status == 401 ? false : (bool?)null;
+                    return check.Status == 401 ? false : null;
                 }
             }
             catch (Exception ex)
@@ -293,7 +293,7 @@ namespace SOLNOTEC.Devices
                     }
                     // A failure the client sorts as retry-later stays undetermined; any other
                     // refusal means the refresh token itself is no longer accepted.
-                    return login.Outcome == HttpOutcome.Later ? (bool?)null : false;
+                    return login.Outcome == HttpOutcome.Later ? null : false;
                 }
                 JObject result = JObject.Parse(body);
                 string token = NetatmoJson.text(result["access_token"]);
@@ -480,7 +480,7 @@ namespace SOLNOTEC.Devices
         void missingScope(string what, string scope)
         {
             onConsole?.Invoke("missingScope " + what);
-            lock (disp)
+            lock (listLock)
             {
                 if (!scopeWarned.Add(what))
                 {
@@ -533,7 +533,7 @@ namespace SOLNOTEC.Devices
                         commands.onDequeued = action => action();
                         queue = commands;
                     }
-                    lock (disp)
+                    lock (listLock)
                     {
                         scopeWarned.Clear();
                     }
@@ -611,7 +611,7 @@ namespace SOLNOTEC.Devices
             int started = session;
             bool any = false;
             bool wanted = false;
-            lock (disp)
+            lock (listLock)
             {
                 readTypes.Clear();
             }
@@ -630,7 +630,7 @@ namespace SOLNOTEC.Devices
                 if (answer != null)
                 {
                     any = true;
-                    lock (disp)
+                    lock (listLock)
                     {
                         readTypes.Add(typeof(NetatmoStation).Name);
                     }
@@ -653,7 +653,7 @@ namespace SOLNOTEC.Devices
                 if (answer != null)
                 {
                     any = true;
-                    lock (disp)
+                    lock (listLock)
                     {
                         readTypes.Add(typeof(NetatmoHomeCoach).Name);
                     }
@@ -712,7 +712,7 @@ namespace SOLNOTEC.Devices
         bool wasRead(INetatmoDevice device)
         {
             onConsole?.Invoke("wasRead " + device.ID);
-            lock (disp)
+            lock (listLock)
             {
                 return readTypes.Contains(device.GetType().Name);
             }
@@ -760,7 +760,7 @@ namespace SOLNOTEC.Devices
             seen.Add(id);
             T device;
             bool added = false;
-            lock (disp)
+            lock (listLock)
             {
                 // The lookup matches the ID across all device types and then casts to T.
                 device = list.FirstOrDefault(d => d.ID == id) as T;
@@ -863,7 +863,7 @@ namespace SOLNOTEC.Devices
             // The room type counts as read only when every home status was answered.
             if (listed)
             {
-                lock (disp)
+                lock (listLock)
                 {
                     readTypes.Add(typeof(NetatmoRoom).Name);
                 }
@@ -1025,7 +1025,7 @@ namespace SOLNOTEC.Devices
                 http = null;
                 login = null;
             }
-            lock (disp)
+            lock (listLock)
             {
                 list.Clear();
             }
