@@ -13,13 +13,13 @@ namespace SOLNOTEC.License
       public Action<string> onConsole;
       public Func<bool> alsoOn;
 
-      private bool isOn_;
+      private bool _isOn;
 
-      private SOLNOTECLogger _Logger = new SOLNOTECLogger();
+      private SOLNOTECLogger _logger = new SOLNOTECLogger();
 
       private Assembly assembly;
       private string module;
-      private string driverVersion_ = "0.0.0";
+      private string _driverVersion = "0.0.0";
 
       private bool atStart;
       private SOLNOTECFileFlag alwaysFile;
@@ -38,18 +38,15 @@ namespace SOLNOTEC.License
          this.module = module;
          this.atStart = atStart;
 
-         isOn_set(atStart);
+         _isOn = atStart;
          if (isOn) { begin(); }
       }
 
-      public SOLNOTECLogger Logger { get { return _Logger; } }
-      private void Logger_set(SOLNOTECLogger value) { _Logger = value; }
+      public SOLNOTECLogger Logger { get { return _logger; } }
 
-      public bool isOn { get { return isOn_; } }
-      private void isOn_set(bool value) { isOn_ = value; }
+      public bool isOn { get { return _isOn; } }
 
-      public string driverVersion { get { return driverVersion_; } }
-      private void driverVersion_set(string value) { driverVersion_ = value; }
+      public string driverVersion { get { return _driverVersion; } }
 
       public void Dispose()
       {
@@ -68,14 +65,14 @@ namespace SOLNOTEC.License
       public void Start()
       {
          var name = assembly.GetName().Name;
-         driverVersion_set(SOLNOTECLicenseFiles.driverVersion(assembly));
-         if (driverVersion == string.Empty) { driverVersion_set("0.0.0"); }
+         _driverVersion = SOLNOTECLicenseFiles.driverVersion(assembly);
+         if (driverVersion == string.Empty) { _driverVersion = "0.0.0"; }
 
          onConsole?.Invoke("start " + name);
          if (atStart) { CrestronConsole.PrintLine($@"{module} v{driverVersion} start"); }
 
-         alwaysFile = new SOLNOTECFileFlag("/user/Data/ThirdParty/SOLNOTEC", name);
-         debugFile = new SOLNOTECFileFlag("/user/Data/ThirdParty/SOLNOTEC", "debug");
+         alwaysFile = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cRoot, name);
+         debugFile = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cRoot, "debug");
          foreach (var flag in new[] { alwaysFile, debugFile })
          {
             flag.onException = exceptionWrite;
@@ -116,17 +113,14 @@ namespace SOLNOTEC.License
          bool value;
          lock (locker)
          {
-            var sw = atStart || hiddenIsOn;
-            var fw = alwaysFile?.isSet ?? false;
-            var dw = debugFile?.isSet ?? false;
-            sw |= fw || dw;
-
-            value = sw;
+            var always = alwaysFile?.isSet ?? false;
+            var debug = debugFile?.isSet ?? false;
+            value = atStart || hiddenIsOn || always || debug;
             if (value == isOn) return;
 
             CrestronConsole.PrintLine($"{module} v{driverVersion} debug {(value ? "on" : "off")}");
 
-            isOn_set(value);
+            _isOn = value;
             if (value) { begin(); } else { Logger.Stop(); }
          }
          onChanged?.Invoke(value);

@@ -56,10 +56,10 @@ namespace SOLNOTEC.License
 
          try
          {
-            var ignore = string.Empty;
-            var unused = CrestronConsole.SendControlSystemCommand("version -v", ref ignore);
-            var match = match0(ignore);
-            onConsole?.Invoke($"CrestronConsole {unused} {match.Success}");
+            var response = string.Empty;
+            var sent = CrestronConsole.SendControlSystemCommand("version -v", ref response);
+            var match = matchVersion(response);
+            onConsole?.Invoke($"CrestronConsole {sent} {match.Success}");
 
             if (!match.Success) return;
 
@@ -70,15 +70,15 @@ namespace SOLNOTEC.License
          catch (Exception ex) { onException?.Invoke("readOnce", ex); }
       }
 
-      private static Match match0(string ignore)
+      private static Match matchVersion(string response)
       {
-         onConsole?.Invoke("match0");
+         onConsole?.Invoke("matchVersion");
 
-         var values = new[] { "Home OS", "Home System" };
+         var products = new[] { "Home OS", "Home System" };
          var match = Match.Empty;
-         foreach (var value in values)
+         foreach (var product in products)
          {
-            match = Regex.Match(ignore ?? string.Empty, Regex.Escape(value) + @"\s+v((\d+)\.(\d+))");
+            match = Regex.Match(response ?? string.Empty, Regex.Escape(product) + @"\s+v((\d+)\.(\d+))");
             if (match.Success) break;
          }
          return match;
